@@ -272,9 +272,9 @@ namespace SQLTempo
                 }
             }
 
-            // Whenever either flag is still "0", both are switched on, so giving only /I, only /D,
-            // or neither still produces a report with both sections.
-            if (GLOBALVARIABLES.REPORTINSTANCE_FLAG == "0" || GLOBALVARIABLES.REPORTDATABASE_FLAG == "0")
+            // Only when neither /I nor /D was given are both sections switched on; /I alone or /D
+            // alone keeps the report to that one section.
+            if (GLOBALVARIABLES.REPORTINSTANCE_FLAG == "0" && GLOBALVARIABLES.REPORTDATABASE_FLAG == "0")
             {
                 GLOBALVARIABLES.REPORTINSTANCE_FLAG = "1";
                 GLOBALVARIABLES.REPORTDATABASE_FLAG = "1";

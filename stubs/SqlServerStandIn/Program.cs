@@ -349,10 +349,7 @@ namespace SqlServerStandIn
                 if (HandshakeDone) return inner.Read(buffer, offset, count);
                 if (pendingOffset == pending.Length)
                 {
-                    var header = new byte[8];
-                    inner.ReadExactly(header);
-                    pending = new byte[((header[2] << 8) | header[3]) - 8];
-                    inner.ReadExactly(pending);
+                    pending = ReadMessage(inner).body;
                     pendingOffset = 0;
                 }
                 int size = Math.Min(count, pending.Length - pendingOffset);

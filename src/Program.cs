@@ -641,8 +641,9 @@ namespace SQLTempo
 	        + CAST(SERVERPROPERTY ('productlevel') as nvarchar(max))
             + ' ' + CAST(SERVERPROPERTY ('edition') as nvarchar(max))", thisConn);
 
-                // Get the major version (first segment) and map to product name
-                var majorVersion = sqlFullVersion.Split('.')[0];
+                // Get the major version (first segment) and map to product name; a version query
+                // that failed or returned no row gives null, which maps to the unknown label.
+                var majorVersion = sqlFullVersion?.Split('.')[0];
 
                 // The first dot-separated segment of the product version picks the name:
                 // "16.0.4135.4 RTM Developer Edition" splits to "16", which selects the 2022 label
@@ -654,9 +655,10 @@ namespace SQLTempo
 
                 string sqlTimeZoneShort;
 
-                // CURRENT_TIMEZONE() exists only from major version 15, so older servers get a
-                // text note naming their major version instead of a query that would fail.
-                if (int.Parse(majorVersion) >= 15)
+                // CURRENT_TIMEZONE() exists only from major version 15, so older servers, and a
+                // major version that is missing or not a number, get a text note naming it instead
+                // of a query that would fail.
+                if (int.TryParse(majorVersion, out int majorNumber) && majorNumber >= 15)
                 {
                     sqlTimeZoneShort = GetSingleData("SELECT CURRENT_TIMEZONE();", thisConn);
                 }

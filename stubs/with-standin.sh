@@ -4,8 +4,9 @@
 #   - a throwaway Kerberos realm (Debian's MIT packages) in a temp folder, with a ticket for the
 #     current user and a service principal MSSQLSvc/localhost:PORT for each instance;
 #   - a self-signed TLS certificate for localhost, trusted through SSL_CERT_FILE;
-#   - two SqlServerStandIn instances on loopback: the current one (stubs/instances/current.json)
-#     on port 1433 and the older one (stubs/instances/older.json) on port 14332.
+#   - three SqlServerStandIn instances on loopback: the current one (stubs/instances/current.json)
+#     on port 1433, the older one (stubs/instances/older.json) on port 14332, and one whose
+#     version query returns no row (stubs/instances/noversion.json) on port 14333.
 # The command runs with KRB5_CONFIG, KRB5CCNAME and SSL_CERT_FILE set; then everything started
 # here is stopped by its process id, and the script exits with the command's status.
 # Usage: bash stubs/with-standin.sh COMMAND [ARGS...]
@@ -13,8 +14,8 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 realm=STANDIN.TEST
 kdc_port="${STANDIN_KDC_PORT:-18088}"
-ports=(1433 14332)
-instances=(current older)
+ports=(1433 14332 14333)
+instances=(current older noversion)
 
 if ! command -v krb5kdc >/dev/null || ! command -v kadmin.local >/dev/null || ! command -v kinit >/dev/null; then
     export DEBIAN_FRONTEND=noninteractive
@@ -82,7 +83,7 @@ openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=localhost" \
 cat /etc/ssl/certs/ca-certificates.crt "$work/cert.pem" > "$work/trust.pem" 2>/dev/null || cp "$work/cert.pem" "$work/trust.pem"
 export SSL_CERT_FILE="$work/trust.pem"
 
-# Both instances, each waited for until it accepts connections.
+# All instances, each waited for until it accepts connections.
 for i in "${!ports[@]}"; do
     dotnet "$standin" "${ports[$i]}" "$here/instances/${instances[$i]}.json" "$work/cert.pem" "$work/key.pem" > "$work/standin-${ports[$i]}.log" 2>&1 &
     pids+=($!)

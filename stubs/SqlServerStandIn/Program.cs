@@ -1,10 +1,10 @@
 /*
  * STAND-IN FOR SQL SERVER, not a database engine. SQL Server can't be had on these machines, so
  * this small TDS 7.4 listener lets SQLTempo's own code run unchanged through the real
- * Microsoft.Data.SqlClient. It answers the few queries whose values it can compute itself (SELECT 1,
- * version, current time, time zone, uptime, the user-database list) and every other batch from
- * the first entry of its instance file whose match text occurs in the batch; a batch that no entry
- * matches gets a TDS error of class 16, as a real server gives for a view it lacks.
+ * Microsoft.Data.SqlClient. It answers each batch from the first entry of its instance file whose
+ * match text occurs in the batch, else the few queries whose values it can compute itself (SELECT 1,
+ * version, current time, time zone, uptime, the user-database list); any other batch gets a TDS
+ * error of class 16, as a real server gives for a view it lacks.
  * Usage: SqlServerStandIn PORT INSTANCE.json CERT.pem KEY.pem
  */
 using System;
@@ -263,6 +263,25 @@ namespace SqlServerStandIn
         /// </summary>
         static byte[] Answer(string batch, string database)
         {
+            // An entry comes first, so an instance file can also replace a computed answer.
+            foreach (JsonElement entry in Instance.GetProperty("entries").EnumerateArray())
+            {
+                if (!batch.Contains(entry.GetProperty("match").GetString(), StringComparison.OrdinalIgnoreCase)) continue;
+                if (entry.TryGetProperty("database", out JsonElement entryDatabase)
+                    && !string.Equals(entryDatabase.GetString(), database, StringComparison.OrdinalIgnoreCase)) continue;
+
+                var columns = new List<string>();
+                foreach (JsonElement column in entry.GetProperty("columns").EnumerateArray()) columns.Add(column.GetString());
+                var rows = new List<string[]>();
+                foreach (JsonElement row in entry.GetProperty("rows").EnumerateArray())
+                {
+                    var values = new List<string>();
+                    foreach (JsonElement value in row.EnumerateArray()) values.Add(value.ValueKind == JsonValueKind.Null ? null : value.ToString());
+                    rows.Add(values.ToArray());
+                }
+                return ResultSet(columns.ToArray(), rows);
+            }
+
             if (batch.Trim().TrimEnd(';') == "SELECT 1") return Single("", "1");
             if (batch.Contains("SERVERPROPERTY('productversion')", StringComparison.OrdinalIgnoreCase))
                 return Single("", $"{Text("version")} {Text("level")} {Text("edition")}");
@@ -287,24 +306,6 @@ namespace SqlServerStandIn
                     rows.Add(new[] { db.GetProperty("name").GetString(), (rows.Count + 5).ToString(), db.GetProperty("create_date").GetString() });
                 }
                 return ResultSet(new[] { "name", "database_id", "create_date" }, rows);
-            }
-
-            foreach (JsonElement entry in Instance.GetProperty("entries").EnumerateArray())
-            {
-                if (!batch.Contains(entry.GetProperty("match").GetString(), StringComparison.OrdinalIgnoreCase)) continue;
-                if (entry.TryGetProperty("database", out JsonElement entryDatabase)
-                    && !string.Equals(entryDatabase.GetString(), database, StringComparison.OrdinalIgnoreCase)) continue;
-
-                var columns = new List<string>();
-                foreach (JsonElement column in entry.GetProperty("columns").EnumerateArray()) columns.Add(column.GetString());
-                var rows = new List<string[]>();
-                foreach (JsonElement row in entry.GetProperty("rows").EnumerateArray())
-                {
-                    var values = new List<string>();
-                    foreach (JsonElement value in row.EnumerateArray()) values.Add(value.ValueKind == JsonValueKind.Null ? null : value.ToString());
-                    rows.Add(values.ToArray());
-                }
-                return ResultSet(columns.ToArray(), rows);
             }
 
             // No entry: the first object the batch reads from is named as missing.

@@ -139,6 +139,10 @@ namespace SQLTempo.Tests
             var both = Run("--server=localhost,localhost;14332", "/I");
             Assert.DoesNotContain("ERROR in", both.report);
             Assert.Contains("<button class='collapsible'>Instance: SQL Services Information (2)", both.report);
+
+            // A version query that returns no row still leaves the server its header row.
+            var noVersion = Run("--server=localhost;14333", "/I");
+            Assert.EndsWith("<td> - Unknown / Future Version</td></tr>", Assert.Single(ServerRows(noVersion.report)));
         }
 
         [Fact]

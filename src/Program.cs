@@ -1261,7 +1261,8 @@ namespace SQLTempo
       		  ELSE state_desc
 		END + N' ' + permission_name + N' ON ' +
 		CASE
-      		  WHEN class_desc = 'OBJECT_OR_COLUMN' THEN 'OBJECT :: ' + QUOTENAME(object_name(major_id))
+      		  WHEN class_desc = 'OBJECT_OR_COLUMN' THEN 'OBJECT :: ' + QUOTENAME(OBJECT_SCHEMA_NAME(major_id)) + '.' + QUOTENAME(object_name(major_id))
+      		  	+ CASE WHEN dp.minor_id > 0 THEN ' (' + QUOTENAME(COL_NAME(major_id, dp.minor_id)) + ')' ELSE '' END
       		  WHEN class_desc = 'SCHEMA' THEN 'SCHEMA :: ' + QUOTENAME(schema_name(major_id))
       		  WHEN class_desc = 'DATABASE' THEN 'DATABASE :: ' + QUOTENAME(DB_NAME())
       		  WHEN class_desc = 'TYPE' THEN 'TYPE :: ' + QUOTENAME(SCHEMA_NAME(tt.schema_id)) + '.' + QUOTENAME(tt.name)

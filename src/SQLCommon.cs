@@ -626,7 +626,8 @@ namespace SQLTempo
         /// decides which join supplies the name. The COLLATE clauses give mixed catalog columns one
         /// collation. Without them, combining these columns in the CASE expressions could fail with
         /// a collation conflict. TsqlQuery rebuilds a runnable statement, such as "USE [Sales];
-        /// GRANT SELECT ON OBJECT :: [Orders] TO [app]". GRANT_WITH_GRANT_OPTION becomes GRANT with
+        /// GRANT SELECT ON OBJECT :: [dbo].[Orders] TO [app]", with the column in brackets after the
+        /// object for a permission on one column. GRANT_WITH_GRANT_OPTION becomes GRANT with
         /// WITH GRANT OPTION added at the end. A class that is not listed in the ON clause makes
         /// that CASE NULL, and so makes the whole TsqlQuery NULL. CONNECT permissions and dbo are
         /// excluded.
@@ -660,7 +661,8 @@ namespace SQLTempo
       		  ELSE state_desc
 		END + N' ' + permission_name + N' ON ' +
 		CASE
-      		  WHEN class_desc = 'OBJECT_OR_COLUMN' THEN 'OBJECT :: ' + QUOTENAME(object_name(major_id))
+      		  WHEN class_desc = 'OBJECT_OR_COLUMN' THEN 'OBJECT :: ' + QUOTENAME(OBJECT_SCHEMA_NAME(major_id)) + '.' + QUOTENAME(object_name(major_id))
+      		  	+ CASE WHEN dp.minor_id > 0 THEN ' (' + QUOTENAME(COL_NAME(major_id, dp.minor_id)) + ')' ELSE '' END
       		  WHEN class_desc = 'SCHEMA' THEN 'SCHEMA :: ' + QUOTENAME(schema_name(major_id))
       		  WHEN class_desc = 'DATABASE' THEN 'DATABASE :: ' + QUOTENAME(DB_NAME())
       		  WHEN class_desc = 'TYPE' THEN 'TYPE :: ' + QUOTENAME(SCHEMA_NAME(tt.schema_id)) + '.' + QUOTENAME(tt.name)

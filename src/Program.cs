@@ -1205,7 +1205,7 @@ namespace SQLTempo
 			i.[name] AS [Index Name], STATS_DATE(i.[object_id], i.index_id) AS [Statistics Date], 
 			s.auto_created, s.no_recompute, s.user_created, s.is_incremental, s.is_temporary, 
 			sp.persisted_sample_percent, 
-			(sp.rows_sampled * 100)/sp.rows AS [Actual Sample Percent], sp.modification_counter,
+			(sp.rows_sampled * 100)/NULLIF(sp.rows, 0) AS [Actual Sample Percent], sp.modification_counter,
 			st.row_count, st.used_page_count
 			FROM sys.objects AS o WITH (NOLOCK)
 			INNER JOIN sys.indexes AS i WITH (NOLOCK)

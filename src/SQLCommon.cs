@@ -580,13 +580,13 @@ namespace SQLTempo
         /// <summary>
         /// Covers user tables (U) and views (V) with at least one row, with the most recently
         /// updated statistics first. Actual Sample Percent uses integer arithmetic, so 25000 rows
-        /// sampled of 100000 gives 25.
+        /// sampled of 100000 gives 25; a statistic last updated while its table was empty gives NULL.
         /// </summary>
         public const string sqlStatisticsLastUpdated = @"SELECT SCHEMA_NAME(o.schema_id) + N'.' + o.[name] AS [Object Name], o.[type_desc] AS [Object Type],
 			i.[name] AS [Index Name], STATS_DATE(i.[object_id], i.index_id) AS [Statistics Date], 
 			s.auto_created, s.no_recompute, s.user_created, s.is_incremental, s.is_temporary, 
 			sp.persisted_sample_percent, 
-			(sp.rows_sampled * 100)/sp.rows AS [Actual Sample Percent], sp.modification_counter,
+			(sp.rows_sampled * 100)/NULLIF(sp.rows, 0) AS [Actual Sample Percent], sp.modification_counter,
 			st.row_count, st.used_page_count
 			FROM sys.objects AS o WITH (NOLOCK)
 			INNER JOIN sys.indexes AS i WITH (NOLOCK)

@@ -337,7 +337,7 @@ namespace SQLTempo
 			<head>
 				<style>
 					html {
-						font-size: 12px
+						font-size: 12px;
 						margin: 0px;
 						padding: 0px;
 						width: 100%;

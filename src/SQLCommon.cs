@@ -416,7 +416,7 @@ namespace SQLTempo
 					CAST(message as nvarchar(max)) as last_result,
 					ROW_NUMBER() OVER(PARTITION BY job_id ORDER BY run_date DESC,run_time DESC) rnum
 				FROM msdb..sysjobhistory jh
-				WHERE run_status IN(0,1,3) --Succeeded/Failed/Cancelled
+				WHERE run_status IN(0,1,3) AND step_id = 0 --Succeeded/Failed/Cancelled job outcomes
 			)
 			,JobStats AS (
 				select name,

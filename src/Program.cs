@@ -1222,12 +1222,12 @@ namespace SQLTempo
 			ORDER BY STATS_DATE(i.[object_id], i.index_id) DESC OPTION (RECOMPILE);", "Database: Statistics Last Updated"),
                 (@"SELECT TOP(50) OBJECT_NAME(qt.objectid, dbid) AS [SP Name],
 			(qs.total_logical_reads + qs.total_logical_writes) /qs.execution_count AS [Avg IO], qs.execution_count AS [Execution Count],
-			SUBSTRING(qt.[text],qs.statement_start_offset/2, 
+			SUBSTRING(qt.[text],qs.statement_start_offset/2 + 1, 
 				(CASE 
 					WHEN qs.statement_end_offset = -1 
 				 THEN LEN(CONVERT(nvarchar(max), qt.[text])) * 2 
 					ELSE qs.statement_end_offset 
-				 END - qs.statement_start_offset)/2) AS [Query Text]	
+				 END - qs.statement_start_offset)/2 + 1) AS [Query Text]	
 			FROM sys.dm_exec_query_stats AS qs WITH (NOLOCK)
 			CROSS APPLY sys.dm_exec_sql_text(qs.sql_handle) AS qt
 			WHERE qt.[dbid] = DB_ID()

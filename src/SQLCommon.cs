@@ -603,19 +603,20 @@ namespace SQLTempo
 			ORDER BY STATS_DATE(i.[object_id], i.index_id) DESC OPTION (RECOMPILE);";
 
         /// <summary>
-        /// Statement offsets are byte positions in nvarchar text, which uses two bytes per
-        /// character, so both are halved. An end offset of -1 means the end of the batch. A start
-        /// of 100 and an end of 300 gives SUBSTRING(text, 50, 100). Avg IO is logical reads plus
-        /// writes over executions, and the top 50 are returned.
+        /// Statement offsets are zero-based byte positions in nvarchar text, which uses two bytes
+        /// per character, so both are halved, and one is added for the one-based SUBSTRING. An end
+        /// offset of -1 means the end of the batch. A start of 100 and an end of 300 gives
+        /// SUBSTRING(text, 51, 101). Avg IO is logical reads plus writes over executions, and the
+        /// top 50 are returned.
         /// </summary>
         public const string sqlTopStatementsbyAverageIO = @"SELECT TOP(50) OBJECT_NAME(qt.objectid, dbid) AS [SP Name],
 			(qs.total_logical_reads + qs.total_logical_writes) /qs.execution_count AS [Avg IO], qs.execution_count AS [Execution Count],
-			SUBSTRING(qt.[text],qs.statement_start_offset/2, 
+			SUBSTRING(qt.[text],qs.statement_start_offset/2 + 1, 
 				(CASE 
 					WHEN qs.statement_end_offset = -1 
 				 THEN LEN(CONVERT(nvarchar(max), qt.[text])) * 2 
 					ELSE qs.statement_end_offset 
-				 END - qs.statement_start_offset)/2) AS [Query Text]	
+				 END - qs.statement_start_offset)/2 + 1) AS [Query Text]	
 			FROM sys.dm_exec_query_stats AS qs WITH (NOLOCK)
 			CROSS APPLY sys.dm_exec_sql_text(qs.sql_handle) AS qt
 			WHERE qt.[dbid] = DB_ID()

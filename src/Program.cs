@@ -1636,16 +1636,19 @@ namespace SQLTempo
 		/// </summary>
 		private static string BuildTsqlIconHTML(string txtsql)
 		{
+			// The icon is drawn inline as an SVG data URI, so it shows wherever the report is opened.
+			string iconSrc = "data:image/svg+xml,%3Csvg xmlns=%22http://www.w3.org/2000/svg%22 viewBox=%220 0 20 20%22%3E%3Crect width=%2220%22 height=%2220%22 rx=%223%22 fill=%22white%22/%3E%3Ctext x=%2210%22 y=%2213%22 font-family=%22monospace%22 font-size=%227%22 font-weight=%22bold%22 text-anchor=%22middle%22 fill=%22%23204C7D%22%3ESQL%3C/text%3E%3C/svg%3E";
+
 			if (string.IsNullOrWhiteSpace(txtsql))
             {
-                return "<img src='C:\\Users\\jdoe\\source\\repos\\SQLTempo\\images\\tsqlicon2.png' width='20' height='20' alt='tsql'>";
+                return "<img src='" + iconSrc + "' width='20' height='20' alt='tsql'>";
             }
 
 			// Encoding turns quotes, angle brackets and ampersands into entities, so the query
 			// fits inside the single-quoted attribute; the browser decodes them when the script
 			// reads the attribute, so the clipboard and tooltip get the original text.
 			string encodedTsql = WebUtility.HtmlEncode(txtsql.Trim());
-            return "<img src='C:\\Users\\jdoe\\source\\repos\\SQLTempo\\images\\tsqlicon2.png' width='20' height='20' alt='tsql' style='cursor: copy;' data-tsql='" + encodedTsql + "' onclick='copyTsqlToClipboard(event, this)'>";
+            return "<img src='" + iconSrc + "' width='20' height='20' alt='tsql' style='cursor: copy;' data-tsql='" + encodedTsql + "' onclick='copyTsqlToClipboard(event, this)'>";
 		}
 
 		/// <summary>

@@ -220,7 +220,7 @@ namespace SQLTempo
 					// Checked before the "/V" test below, which "/VER" would also match.
 					if (thisArg.Contains("/VER", StringComparison.OrdinalIgnoreCase))
 					{
-                        Console.WriteLine("SQLTempo version: 1.3.0");
+                        Console.WriteLine("SQLTempo version: " + GLOBALVARIABLES.APPVERSION);
                         System.Environment.Exit(0);
 					}
 
@@ -600,9 +600,8 @@ namespace SQLTempo
             htmlOutput = htmlOutput.Replace("@@REPORTTIME@@", ReportTime.ToString());
             // Shows the exact arguments the run was started with, including the --server list.
             htmlOutput = htmlOutput.Replace("@@COMMANDLINE@@", System.Environment.CommandLine.ToString());
-            // Written as a literal that duplicates the text printed for /VER, so the two must be
-            // changed together.
-            htmlOutput = htmlOutput.Replace("@@APPVERSION@@", "1.3.0");
+            // The same version that /VER prints.
+            htmlOutput = htmlOutput.Replace("@@APPVERSION@@", GLOBALVARIABLES.APPVERSION);
             htmlOutput = htmlOutput.Replace("@@OSMACHINENAME@@", System.Environment.MachineName.ToString());
             htmlOutput = htmlOutput.Replace("@@OSDESCRIPTION@@", System.Runtime.InteropServices.RuntimeInformation.OSDescription.ToString());
             htmlOutput = htmlOutput.Replace("@@OSARCHITECTURE@@", System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString());

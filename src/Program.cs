@@ -123,14 +123,14 @@ namespace SQLTempo
         }
 
         //Verbose Output for Debugging
-        static void Verbose_Out(string strVERBOSE_FLAG)
+        static void Verbose_Out(string strMessage)
         {
 
             // Compared as the string "1"; any other value, including the default, keeps output
             // silent.
             if (GLOBALVARIABLES.VERBOSE_FLAG == "1")
             {
-                Console.WriteLine(strVERBOSE_FLAG);
+                Console.WriteLine(strMessage);
             }
 
         }

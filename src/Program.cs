@@ -599,11 +599,11 @@ namespace SQLTempo
             // on machines with different regional settings.
             htmlOutput = htmlOutput.Replace("@@REPORTTIME@@", ReportTime.ToString());
             // Shows the exact arguments the run was started with, including the --server list.
-            htmlOutput = htmlOutput.Replace("@@COMMANDLINE@@", System.Environment.CommandLine.ToString());
+            htmlOutput = htmlOutput.Replace("@@COMMANDLINE@@", System.Environment.CommandLine);
             // The same version that /VER prints.
             htmlOutput = htmlOutput.Replace("@@APPVERSION@@", GLOBALVARIABLES.APPVERSION);
-            htmlOutput = htmlOutput.Replace("@@OSMACHINENAME@@", System.Environment.MachineName.ToString());
-            htmlOutput = htmlOutput.Replace("@@OSDESCRIPTION@@", System.Runtime.InteropServices.RuntimeInformation.OSDescription.ToString());
+            htmlOutput = htmlOutput.Replace("@@OSMACHINENAME@@", System.Environment.MachineName);
+            htmlOutput = htmlOutput.Replace("@@OSDESCRIPTION@@", System.Runtime.InteropServices.RuntimeInformation.OSDescription);
             htmlOutput = htmlOutput.Replace("@@OSARCHITECTURE@@", System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString());
             // Read a moment after ReportTime, so the two can differ slightly; both are host time,
             // unlike the server times in the rows below.
@@ -1575,7 +1575,7 @@ namespace SQLTempo
 			{
 				// The button text ends with the row count in brackets, for example "Instance: SQL
 				// Backup (12)".
-				htmlOutput += "<button class='collapsible'>" + description.ToString() + " (" + dt.Rows.Count.ToString() + ")";
+				htmlOutput += "<button class='collapsible'>" + description + " (" + dt.Rows.Count.ToString() + ")";
 				// The icon sits inside the button; its click handler stops the event, so copying
 				// the query does not also open or close the section.
 				htmlOutput += "&nbsp;&nbsp;&nbsp;" + TSQLICONHTML;
@@ -1616,7 +1616,7 @@ namespace SQLTempo
 			{
 				// An empty result keeps the block and its query icon but shows a note instead of a
 				// table, and the button shows no count.
-				htmlOutput += "<button class='collapsible'>" + description.ToString();
+				htmlOutput += "<button class='collapsible'>" + description;
 				htmlOutput += "&nbsp;&nbsp;&nbsp;" + TSQLICONHTML;
 				htmlOutput += "</button>";
 
@@ -1657,8 +1657,6 @@ namespace SQLTempo
 		public static void GenerateHtmlReport(string HTMLReport)
         {
 
-            string fileContents = HTMLReport;
-
             // Getting app's current directory
             string appCurrentDirectory = System.IO.Path.GetDirectoryName(System.Environment.GetCommandLineArgs()[0]);
 
@@ -1685,7 +1683,7 @@ namespace SQLTempo
             StreamWriter outputfile = new StreamWriter(appCurrentDirectory + @"\SQLTempo_" + reportServerNames + "_" + DateTime.Now.ToString("MMddyy_hhmmss") + ".html");
             // The file name above ends with the time as MMddyy_hhmmss, where hh is a 12-hour hour;
             // the whole page is written in one call, then flushed and closed.
-            outputfile.Write(fileContents);
+            outputfile.Write(HTMLReport);
             outputfile.Flush();
             outputfile.Close();
             outputfile.Dispose();

@@ -1,8 +1,8 @@
 /*
  * Runs the built program as its own process, the way a user does, against the stand-ins that
- * stubs/with-standin.sh starts (the current instance on localhost, the older on localhost;14332),
- * and reads what it prints and the report file it writes. The rendering rules and CleanInput are
- * called directly.
+ * stubs/with-standin.sh starts (the current instance on localhost, the older on localhost;14332,
+ * the one without a version on localhost;14333), and reads what it prints and the report file it
+ * writes. The rendering rules and CleanInput are called directly.
  */
 using System;
 using System.Data;
